@@ -56,8 +56,8 @@ sealed class ControlPanel : Form
 		start.Click += (_, _) => StartCapture();
 		stop.Click += (_, _) => StopCapture("stopped");
 		placement.SelectedIndexChanged += (_, _) => { if (placement.SelectedIndex >= 0) overlay.MoveTo(placement.SelectedIndex); };
-		move.CheckedChanged += (_, _) => { Save(); overlay.ApplyMode(); };
-		obs.CheckedChanged += (_, _) => { Save(); overlay.ApplyMode(); };
+		EventHandler mode = (_, _) => { Save(); overlay.ApplyMode(); };
+		move.CheckedChanged += mode; obs.CheckedChanged += mode;
 		obsHelp.Click += (_, _) => NightTheme.ShowHelp(this);
 		NightTheme.Apply(this); NightTheme.TitleBar(this);
 	}

@@ -29,12 +29,17 @@ sealed class Overlay : Form
 	protected override bool ShowWithoutActivation => true;
 
 	/// <summary>
-	/// Neither movable nor in OBS mode, the overlay lets clicks through (WS_EX_LAYERED | WS_EX_TRANSPARENT);
-	/// Mono's Form constructor reads this before panel is set.
+	/// Neither movable nor in OBS mode, the overlay lets clicks through; Mono's Form constructor
+	/// reads CreateParams before panel is set.
+	/// </summary>
+	private bool ClickThrough => panel != null && !panel.Settings.Movable && !panel.Settings.ObsMode;
+
+	/// <summary>
+	/// WS_EX_LAYERED | WS_EX_TRANSPARENT while click-through.
 	/// </summary>
 	protected override CreateParams CreateParams
 	{
-		get { var p = base.CreateParams; if (panel != null && !panel.Settings.Movable && !panel.Settings.ObsMode) p.ExStyle |= 0x80020; return p; }
+		get { var p = base.CreateParams; if (ClickThrough) p.ExStyle |= 0x80020; return p; }
 	}
 
 	/// <summary>
@@ -42,7 +47,7 @@ sealed class Overlay : Form
 	/// </summary>
 	internal void ApplyMode()
 	{
-		ShowInTaskbar = panel.Settings.ObsMode; Opacity = panel.Settings.Movable || panel.Settings.ObsMode ? 1 : 0.9;
+		ShowInTaskbar = panel.Settings.ObsMode; Opacity = ClickThrough ? 0.9 : 1;
 		if (IsHandleCreated) RecreateHandle();
 	}
 
