@@ -125,7 +125,7 @@ static class NightTheme
 	{
 		// Attribute 20 asks DWM for a dark title bar; failure is ignored so the form still shows
 		// with the default frame.
-		var near = 1; try { DwmSetWindowAttribute(form.Handle, 20, ref near, 4); } catch { }
+		var dark = 1; try { DwmSetWindowAttribute(form.Handle, 20, ref dark, 4); } catch { }
 	}
 	public static void ShowHelp(Form owner)
 	{
