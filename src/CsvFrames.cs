@@ -10,7 +10,7 @@ namespace FrameGlass;
 /// </summary>
 sealed class CsvFrames
 {
-	private int metric = -1, chain = -1, runtimeIndex = -1;
+	private int metricIndex = -1, chainIndex = -1, runtimeIndex = -1;
 	private string? activeChain;
 	public string PresentRuntime { get; private set; } = "";
 
@@ -26,23 +26,23 @@ sealed class CsvFrames
 		// output is read with its new layout.
 		if (fields.Contains("MsBetweenPresents"))
 		{
-			metric = Array.IndexOf(fields, "MsBetweenPresents");
-			chain = Array.IndexOf(fields, "SwapChainAddress");
+			metricIndex = Array.IndexOf(fields, "MsBetweenPresents");
+			chainIndex = Array.IndexOf(fields, "SwapChainAddress");
 			runtimeIndex = Array.IndexOf(fields, "PresentRuntime");
 			PresentRuntime = ""; activeChain = null;
 			return null;
 		}
-		if (metric < 0 || fields.Length <= metric)
+		if (metricIndex < 0 || fields.Length <= metricIndex)
 			return null;
-		if (!double.TryParse(fields[metric], NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
+		if (!double.TryParse(fields[metricIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out double value)
 			|| value <= 0 || !double.IsFinite(value))
 			return null;
 		// Only the first swap chain seen after a header is counted; rows from other swap chains in
 		// the process are skipped.
-		if (chain >= 0 && fields.Length > chain)
+		if (chainIndex >= 0 && fields.Length > chainIndex)
 		{
-			activeChain ??= fields[chain];
-			if (activeChain != fields[chain]) return null;
+			activeChain ??= fields[chainIndex];
+			if (activeChain != fields[chainIndex]) return null;
 		}
 		if (runtimeIndex >= 0 && runtimeIndex < fields.Length)
 			PresentRuntime = fields[runtimeIndex];
