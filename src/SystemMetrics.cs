@@ -27,7 +27,7 @@ sealed class SystemMetrics : IDisposable
 	public MetricSnapshot Sample()
 	{
 		var memory = new ComputerInfo();
-		return new(Read(() => (double)(cpu ??= new("Processor", "% Processor Time", "_Total")).NextValue()), Read(() => Math.Min(100, Sum("GPU Engine", "Utilization Percentage", "engtype_3D"))),
+		return new(Read(() => (cpu ??= new("Processor", "% Processor Time", "_Total")).NextValue()), Read(() => Math.Min(100, Sum("GPU Engine", "Utilization Percentage", "engtype_3D"))),
 			Read(() => memory.TotalPhysicalMemory - memory.AvailablePhysicalMemory), Read(() => memory.TotalPhysicalMemory), Read(() => Sum("GPU Adapter Memory", "Dedicated Usage", "")),
 			Read(() => (ulong)(long)Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}\0000")!.GetValue("HardwareInformation.qwMemorySize")));
 	}
